@@ -1,0 +1,9 @@
+namespace Duo
+{
+    public interface IDuoSecretProtection
+    {
+        void SaveSecret(string secret);
+        string GetEntropyString();
+        bool ValidateSecret(string sKey);
+    }
+}
