@@ -289,7 +289,7 @@ namespace Duo.Epic
 
                 duoUsername = getDuoUsername(requestedInfo);
                 if (string.IsNullOrWhiteSpace(duoUsername)) {
-                    errorMessage1 = String.Format("Username key {0} not provided to the Duo authentication device.  Cannot authenticate user.", InfoKey_WindowsUsername);
+                    errorMessage1 = String.Format("Username key {0} not provided to the Duo authentication device.  Cannot authenticate user.", configuration.usernameSource == EpicUsernameSource.Epic ? InfoKey_EpicUsername : InfoKey_WindowsUsername);
                     errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Fault, errorMessage1);
                     throw new PerformActionValidationException(errorMessage, errorMessage1);
                 }
@@ -337,22 +337,21 @@ namespace Duo.Epic
                 // An allow is not final until the SAML assertion is parsed; without it the login
                 // fails even though the prompt approved it.
                 if (showResult.authenticationResult.allow) {
+                    globalLogger.WriteLine("Result:  Allow", LogLevel.Info);
+
+                    var samlString = parseSamlResponse(showResult.authenticationResult.samlResponse);
+                    // Without the assertion failed stays set and nothing is put in the result.
+                    if (string.IsNullOrWhiteSpace(samlString)) {
+                        errorMessage1 = "Duo is not configured for Epic Hyperdrive. Contact your system administrator for assistance.";
+                        errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessage1);
+                        throw new PerformActionValidationException(errorMessage, errorMessage1);
+                    }
                     failed = false;
                     errorMessage = null;
                     // The host reads "1" as validated.
                     resultInfo[InfoKey_Validated] = "1"; // 1 means true. 
                     resultInfo[InfoKey_EpicUsername] = requestedInfo[InfoKey_EpicUsername];
-                    
-                    globalLogger.WriteLine("Result:  Allow", LogLevel.Info);
-
-                    var samlString = parseSamlResponse(showResult.authenticationResult.samlResponse);
-                    // On this path failed has already been cleared; the message is set and shown,
-                    // and the Validated value stays in the result.
-                    if (string.IsNullOrWhiteSpace(samlString)) {
-                        errorMessage1 = "Duo is not configured for Epic Hyperdrive. Contact your system administrator for assistance.";
-                        errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessage1);
-                        throw new PerformActionValidationException(errorMessage, errorMessage1);
-                    } else resultInfo[InfoKey_SAMLToken] = samlString;
+                    resultInfo[InfoKey_SAMLToken] = samlString;
                 } else {
                     // Order matters: an exception from the prompt is reported first, then an
                     // unknown user, then a cancel, and any other deny is Generic.
