@@ -24,8 +24,8 @@ namespace DuoApi
                 Environment.Exit(2);
             }
             Start(int.Parse(args[0]), args[1], args[2], args[3]);
-            Console.WriteLine("Duo service stand-in on http://127.0.0.1:{0}/; Enter stops it.", args[0]);
-            Console.ReadLine();
+            Console.WriteLine("Duo service stand-in on http://127.0.0.1:{0}/; Ctrl+C stops it.", args[0]);
+            System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
         }
 
         public static HttpListener Start(int port, string iKey, string sKey, string usersFile)
