@@ -91,7 +91,7 @@ namespace Duo.Epic
 
             SerializationServices.DeserializeObjectNoThrow(Key_MachineSettings, out configuration);
 
-            SerializationServices.DeserializeObjectNoThrow(Key_MachineSettings_32, out configuration);
+            SerializationServices.DeserializeObjectNoThrow(Key_MachineSettings_32, out configuration, configuration);
 
             // The machine settings already read are passed as the starting object, so policy
             // values override only what the policy key sets.
