@@ -75,17 +75,17 @@ namespace Duo.Epic
         /// completed initialization, so a second call is refused.
         /// </summary>
         public bool Initialize(IAuthenticationHostNET authHostReference, Dictionary<string, string> contextInfo, out string errorMessage, out bool persistent) {
-            string missingConfig, errorMessage1 = null;
+            string missingConfig, errorMessageDetail = null;
             bool succeeded = false;
             persistent = false;
 
             // A failed validation resets configuration to null, so Initialize can be retried after
             // a configuration error.
             if (configuration != null) {
-                errorMessage1 = "The Duo authentication device has already initialized.";
-                errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessage1);
-                globalLogger.WriteLine(errorMessage1, LogLevel.Info);
-                EpicUtil.Gui.ShowMessageBoxOverActiveWindow(errorMessage1, ErrorMessageCaption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
+                errorMessageDetail = "The Duo authentication device has already initialized.";
+                errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessageDetail);
+                globalLogger.WriteLine(errorMessageDetail, LogLevel.Info);
+                EpicUtil.Gui.ShowMessageBoxOverActiveWindow(errorMessageDetail, ErrorMessageCaption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
                 return false;
             }
 
@@ -120,11 +120,11 @@ namespace Duo.Epic
                 succeeded = true;
                 globalLogger.WriteLine("Initialize completed successfully", LogLevel.Info);
             } else {
-                errorMessage1 = String.Format("Configuration value {0} was not specified or is missing.  Unable to authenticate to Duo.", missingConfig);
-                errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessage1);
+                errorMessageDetail = String.Format("Configuration value {0} was not specified or is missing.  Unable to authenticate to Duo.", missingConfig);
+                errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessageDetail);
                 configuration = null;
                 globalLogger.WriteLine(errorMessage, LogLevel.Info);
-                EpicUtil.Gui.ShowMessageBoxOverActiveWindow(errorMessage1, ErrorMessageCaption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
+                EpicUtil.Gui.ShowMessageBoxOverActiveWindow(errorMessageDetail, ErrorMessageCaption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
             }
             return succeeded;
         }
@@ -206,15 +206,15 @@ namespace Duo.Epic
         /// </summary>
         public bool PrepareAction(AuthenticationObject authObject, AuthenticationAction action, Dictionary<string, string> contextInfo, out Dictionary<string, AuthDataRequirement> neededInfo, out string errorMessage) {
             bool workflowSupported = false;
-            string errorMessage1 = null;
+            string errorMessageDetail = null;
 
             neededInfo = null;
 
             if (configuration == null) {
-                errorMessage1 = "Duo Authentication for Epic not initialized.  Unable to authenticate.";
+                errorMessageDetail = "Duo Authentication for Epic not initialized.  Unable to authenticate.";
                 errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, "Duo Authentication for Epic not initialized.  Unable to authenticate.");
-                globalLogger.WriteLine(errorMessage1, LogLevel.Info);
-                EpicUtil.Gui.ShowMessageBoxOverActiveWindow(errorMessage1, ErrorMessageCaption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
+                globalLogger.WriteLine(errorMessageDetail, LogLevel.Info);
+                EpicUtil.Gui.ShowMessageBoxOverActiveWindow(errorMessageDetail, ErrorMessageCaption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
             } else if (authObject == AuthenticationObject.User && action == AuthenticationAction.Login) {
                 neededInfo = new Dictionary<string, AuthDataRequirement>();
 
@@ -233,10 +233,10 @@ namespace Duo.Epic
                 globalLogger.WriteLine("PrepareAction returned successfully", LogLevel.Info);
                 workflowSupported = true;
             } else {
-                errorMessage1 = "Duo Authentication for Epic is only valid for User logins in Direct mode.";
+                errorMessageDetail = "Duo Authentication for Epic is only valid for User logins in Direct mode.";
                 errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, "Duo Authentication for Epic is only valid for User logins in Direct mode.");
-                globalLogger.WriteLine(errorMessage1, LogLevel.Info);
-                EpicUtil.Gui.ShowMessageBoxOverActiveWindow(errorMessage1, ErrorMessageCaption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
+                globalLogger.WriteLine(errorMessageDetail, LogLevel.Info);
+                EpicUtil.Gui.ShowMessageBoxOverActiveWindow(errorMessageDetail, ErrorMessageCaption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
             }
             return workflowSupported;
         }
@@ -250,7 +250,7 @@ namespace Duo.Epic
             IntPtr windowHandle = IntPtr.Zero;
             string duoUsername = null;
             Gui.ShowResult showResult = null;
-            string errorMessage1 = null;
+            string errorMessageDetail = null;
             string sessionId = null;
 
             // Diagnostic option that shows every value the host passed, before any validation.
@@ -269,9 +269,9 @@ namespace Duo.Epic
             // logs them and shows the message box.
             try {
                 if (configuration == null) {
-                    errorMessage1 = "Duo Authentication for Epic not initialized.  Unable to authenticate.";
-                    errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessage1);
-                    throw new PerformActionValidationException(errorMessage, errorMessage1);
+                    errorMessageDetail = "Duo Authentication for Epic not initialized.  Unable to authenticate.";
+                    errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessageDetail);
+                    throw new PerformActionValidationException(errorMessage, errorMessageDetail);
                 }
 
                 if (authObject != AuthenticationObject.User || action != AuthenticationAction.Login) {
@@ -289,9 +289,9 @@ namespace Duo.Epic
 
                 duoUsername = getDuoUsername(requestedInfo);
                 if (string.IsNullOrWhiteSpace(duoUsername)) {
-                    errorMessage1 = String.Format("Username key {0} not provided to the Duo authentication device.  Cannot authenticate user.", configuration.usernameSource == EpicUsernameSource.Epic ? InfoKey_EpicUsername : InfoKey_WindowsUsername);
-                    errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Fault, errorMessage1);
-                    throw new PerformActionValidationException(errorMessage, errorMessage1);
+                    errorMessageDetail = String.Format("Username key {0} not provided to the Duo authentication device.  Cannot authenticate user.", configuration.usernameSource == EpicUsernameSource.Epic ? InfoKey_EpicUsername : InfoKey_WindowsUsername);
+                    errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Fault, errorMessageDetail);
+                    throw new PerformActionValidationException(errorMessage, errorMessageDetail);
                 }
 
                 // A window handle that does not parse as Int32 falls back to the current
@@ -342,9 +342,9 @@ namespace Duo.Epic
                     var samlString = parseSamlResponse(showResult.authenticationResult.samlResponse);
                     // Without the assertion failed stays set and nothing is put in the result.
                     if (string.IsNullOrWhiteSpace(samlString)) {
-                        errorMessage1 = "Duo is not configured for Epic Hyperdrive. Contact your system administrator for assistance.";
-                        errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessage1);
-                        throw new PerformActionValidationException(errorMessage, errorMessage1);
+                        errorMessageDetail = "Duo is not configured for Epic Hyperdrive. Contact your system administrator for assistance.";
+                        errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessageDetail);
+                        throw new PerformActionValidationException(errorMessage, errorMessageDetail);
                     }
                     failed = false;
                     errorMessage = null;
@@ -356,20 +356,20 @@ namespace Duo.Epic
                     // Order matters: an exception from the prompt is reported first, then an
                     // unknown user, then a cancel, and any other deny is Generic.
                     if (showResult.nonresultFailure != null) {
-                        errorMessage1 = String.Format("Error {0}:  {1}", showResult.nonresultFailure.GetType().Name, showResult.nonresultFailure.Message);
-                        errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Unknown, errorMessage1);
+                        errorMessageDetail = String.Format("Error {0}:  {1}", showResult.nonresultFailure.GetType().Name, showResult.nonresultFailure.Message);
+                        errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Unknown, errorMessageDetail);
                     } else if (!showResult.knownUser)
                     {
-                        errorMessage1 = String.Format("User {0} is not enrolled with Duo.  Please contact your administrator.", duoUsername);
-                        errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Unknown, errorMessage1);
+                        errorMessageDetail = String.Format("User {0} is not enrolled with Duo.  Please contact your administrator.", duoUsername);
+                        errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Unknown, errorMessageDetail);
                     } else if (showResult.cancelled) {
-                        errorMessage1 = String.Format("User {0} cancelled authentication.", duoUsername);
-                        errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Cancel, errorMessage1);
+                        errorMessageDetail = String.Format("User {0} cancelled authentication.", duoUsername);
+                        errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Cancel, errorMessageDetail);
                     } else {
-                        errorMessage1 = String.Format("User {0} could not be authenticated by Duo.", duoUsername);
-                        errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessage1);
+                        errorMessageDetail = String.Format("User {0} could not be authenticated by Duo.", duoUsername);
+                        errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessageDetail);
                     }
-                    globalLogger.WriteLine("Result:  Deny.  {0}", errorMessage1);
+                    globalLogger.WriteLine("Result:  Deny.  {0}", errorMessageDetail);
                 }
 
                 globalLogger.WriteLine("Perform Action complete.", LogLevel.Info);
