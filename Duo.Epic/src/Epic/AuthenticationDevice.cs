@@ -212,7 +212,7 @@ namespace Duo.Epic
 
             if (configuration == null) {
                 errorMessageDetail = "Duo Authentication for Epic not initialized.  Unable to authenticate.";
-                errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, "Duo Authentication for Epic not initialized.  Unable to authenticate.");
+                errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessageDetail);
                 globalLogger.WriteLine(errorMessageDetail, LogLevel.Info);
                 EpicUtil.Gui.ShowMessageBoxOverActiveWindow(errorMessageDetail, ErrorMessageCaption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
             } else if (authObject == AuthenticationObject.User && action == AuthenticationAction.Login) {
@@ -234,7 +234,7 @@ namespace Duo.Epic
                 workflowSupported = true;
             } else {
                 errorMessageDetail = "Duo Authentication for Epic is only valid for User logins in Direct mode.";
-                errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, "Duo Authentication for Epic is only valid for User logins in Direct mode.");
+                errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorMessageDetail);
                 globalLogger.WriteLine(errorMessageDetail, LogLevel.Info);
                 EpicUtil.Gui.ShowMessageBoxOverActiveWindow(errorMessageDetail, ErrorMessageCaption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
             }
